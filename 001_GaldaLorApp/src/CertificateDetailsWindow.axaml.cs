@@ -1,0 +1,14 @@
+using Avalonia.Media;
+
+namespace GaldaLor.App;
+
+/// <summary>
+/// Display row for the certificate details window: an optional icon plus name and detail text, both
+/// defaulting to empty.
+/// </summary>
+public class CertItem
+{
+    public Geometry? Icon { get; set; }
+    public string Name { get; set; } = "";
+    public string Detail { get; set; } = "";
+}
