@@ -124,7 +124,7 @@ public static class CertificateChainBuilder
     }
 
     private static bool IsSelfSigned(Org.BouncyCastle.X509.X509Certificate cert)
-        => cert.IssuerDN.Equivalent(cert.SubjectDN, asciiCaseInSensitive: true);
+        => cert.IssuerDN.Equivalent(cert.SubjectDN, true);
 
     private static Org.BouncyCastle.X509.X509Certificate? FindIssuer(
         Org.BouncyCastle.X509.X509Certificate subject,
@@ -134,7 +134,7 @@ public static class CertificateChainBuilder
         {
             // Names are compared first, then the signature is verified, so a CA with the same name
             // but a different key is passed over.
-            if (!candidate.SubjectDN.Equivalent(subject.IssuerDN, asciiCaseInSensitive: true))
+            if (!candidate.SubjectDN.Equivalent(subject.IssuerDN, true))
                 continue;
             try
             {

@@ -7,6 +7,7 @@ using iText.Layout;
 using iText.Layout.Element;
 using iText.Layout.Properties;
 using iText.Signatures;
+using GaldaLor.Core.Tsa;
 using Org.BouncyCastle.X509;
 using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
@@ -275,7 +276,7 @@ public sealed class PdfSigningService
 
             var bcToken = new Org.BouncyCastle.Tsp.TimeStampToken(new Org.BouncyCastle.Cms.CmsSignedData(rawToken));
             // Only the first certificate that matches the SignerID is used.
-            foreach (var cert in bcToken.GetCertificates().GetMatches(bcToken.SignerID))
+            foreach (var cert in bcToken.GetCertificates().EnumerateMatches(bcToken.SignerID))
             {
                 return (X509Certificate)cert;
             }
