@@ -8,6 +8,13 @@ namespace GaldaLor.App;
 /// </summary>
 public class CertItem
 {
+    public CertItem(Geometry? icon, string name, string detail)
+    {
+        Icon = icon;
+        Name = name;
+        Detail = detail;
+    }
+
     public Geometry? Icon { get; set; }
     public string Name { get; set; } = "";
     public string Detail { get; set; } = "";

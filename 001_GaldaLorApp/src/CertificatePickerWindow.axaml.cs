@@ -26,8 +26,8 @@ public partial class CertificatePickerWindow : Window
     {
         InitializeComponent();
         _identities = identities;
-        var iconSmart = FindResource("IconCard") as Geometry;
-        var iconFile = FindResource("IconDocument") as Geometry;
+        var iconSmart = this.FindResource("IconCard") as Geometry;
+        var iconFile = this.FindResource("IconDocument") as Geometry;
 
         var items = new List<CertItem>();
         foreach (var ident in identities)

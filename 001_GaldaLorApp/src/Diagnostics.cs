@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using GaldaLor.Platform.PlatformServices;
+using static GaldaLor.Platform.PlatformServices;
 
 namespace GaldaLor.App;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using GaldaLor.Core.Signing;
 using GaldaLor.Core.Tsa;
-using GaldaLor.Platform.PlatformServices;
+using static GaldaLor.Platform.PlatformServices;
 using iText.Signatures;
 
 namespace GaldaLor.App;

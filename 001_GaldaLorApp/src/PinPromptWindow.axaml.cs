@@ -69,8 +69,9 @@ public partial class PinPromptWindow : Window
         }
     }
 
-    /// <summary>Modal pencereyi sahibinin üzerinden açar ve kullanıcı Tamam/İptal verene dek bekler.</summary>
-    public async Task<bool> ShowPromptAsync(Window owner)
+    /// <summary>Modal pencereyi sahibinin üzerinden açar ve kullanıcı Tamam/İptal verene dek bekler.
+    /// Sahip pencere yoksa (tepsi servisi) pencere kendi başına açılır.</summary>
+    public async Task<bool> ShowPromptAsync(Window? owner)
     {
         // Closed is hooked before ShowDialog so the result is captured even when the window closes
         // at once; TrySetResult tolerates more than one Closed notification.
@@ -78,7 +79,8 @@ public partial class PinPromptWindow : Window
         // Reads _result, not the dialog's own return value, so a timeout or Escape yields false
         // exactly like the İptal button.
         Closed += (_, _) => tcs.TrySetResult(_result);
-        await ShowDialog(owner);
+        if (owner is null) Show();
+        else await ShowDialog(owner);
         return await tcs.Task;
     }
 

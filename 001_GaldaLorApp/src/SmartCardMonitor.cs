@@ -38,7 +38,7 @@ public sealed class SmartCardMonitor : IDisposable
         while (!_stop)
         {
             // When no context can be established the loop retries every 2 seconds until stopped.
-            if (!PcSc.TryEstablishContext(ref _ctx))
+            if (!PcSc.TryEstablishContext(out _ctx))
             {
                 if (WaitStop(2000)) return;   // pcscd yok — tekrar dene
                 continue;

@@ -400,7 +400,7 @@ public sealed class CrmChannelManager : IDisposable
         StatusData data;
         if (!full)
         {
-            data = new StatusData(Kind: "lanbevan-eimza", Version: AppVersion(), Paired: false);
+            data = new StatusData(App: "lanbevan-eimza", Version: AppVersion(), Paired: false);
         }
         else
         {
@@ -426,13 +426,13 @@ public sealed class CrmChannelManager : IDisposable
 
             var crmName = App.Config.Crm.CrmName;
             data = new StatusData(
-                Kind: "lanbevan-eimza",
+                App: "lanbevan-eimza",
                 Version: AppVersion(),
                 Paired: IsPaired,
                 CrmName: string.IsNullOrWhiteSpace(crmName) ? null : crmName,
                 CardPresent: cardPresent,
-                PinSaved: PinStore.HasPin,
-                Connection: ConnStateText(CloudState));
+                PinStored: PinStore.HasPin,
+                ConnState: ConnStateText(CloudState));
         }
 
         return WsProtocol.Create("status", data, replyTo);

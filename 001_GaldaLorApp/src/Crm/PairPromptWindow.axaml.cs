@@ -44,14 +44,15 @@ namespace GaldaLor.App.Crm
             Closed += (_, _) => _timeout.Stop();
         }
 
-        /// <summary>Pencereyi sahibinin üzerinde gösterir; cevap gelene ya da 60 sn'lik süre
-        /// dolana kadar akış beklenir.</summary>
-        public async Task ShowPromptAsync(Window owner)
+        /// <summary>Pencereyi sahibinin üzerinde (sahip yoksa kendi başına) gösterir; cevap gelene
+        /// ya da 60 sn'lik süre dolana kadar akış beklenir.</summary>
+        public async Task ShowPromptAsync(Window? owner)
         {
             var tcs = new TaskCompletionSource();
             // Subscribing before Show means any close finishes the wait.
             Closed += (_, _) => tcs.TrySetResult();
-            Show(owner);
+            if (owner is null) Show();
+            else Show(owner);
             await tcs.Task;
         }
 

@@ -1,0 +1,81 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using GaldaLor.App;
+using Xunit;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(GaldaLor.Tests.TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GaldaLor.Tests;
+
+/// <summary>
+/// Starts the program as <c>galdalor --nodevice</c> on Avalonia's headless platform, with HOME in a
+/// fresh temp folder, so the tests talk to the program the way the user, the web page and the
+/// server do.
+/// </summary>
+public static class TestApp
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "galdalor-home-" + Guid.NewGuid().ToString("N"));
+    private static readonly List<Window> Opened = new();
+
+    [ModuleInitializer]
+    internal static void PointHomeAtTempFolder()
+    {
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("HOME", Home);
+    }
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        SetStatic(typeof(Program), nameof(Program.Args), new[] { "--nodevice" });
+        Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => { lock (Opened) Opened.Add(w); });
+        return AppBuilder.Configure<GaldaLor.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    /// <summary>Sets a static property whose setter the program keeps private (start arguments, test mode).</summary>
+    public static void SetStatic(Type type, string property, object value)
+        => type.GetProperty(property)!.SetValue(null, value);
+
+    /// <summary>Runs the UI until a window of type <typeparamref name="T"/> has opened, and returns it.</summary>
+    public static async Task<T> WaitForWindow<T>(int seconds = 20) where T : Window
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < until)
+        {
+            Dispatcher.UIThread.RunJobs();
+            lock (Opened)
+            {
+                var found = Opened.OfType<T>().FirstOrDefault(w => w.IsVisible);
+                if (found is not null) return found;
+            }
+            await Task.Delay(20);
+        }
+        throw new TimeoutException(typeof(T).Name + " açılmadı.");
+    }
+
+    /// <summary>Runs the UI until <paramref name="task"/> ends.</summary>
+    public static async Task<T> Pump<T>(Task<T> task, int seconds = 60)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!task.IsCompleted && DateTime.UtcNow < until)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        return await task.WaitAsync(TimeSpan.FromMilliseconds(1));
+    }
+
+    public static void Click(Control button)
+        => button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+}
+
+public static class WindowExtensions
+{
+    /// <summary>The button in the window whose content is <paramref name="content"/> (or whose Tag is, for the PIN pad).</summary>
+    public static Button Button(this Window window, string content)
+        => Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(window).OfType<Button>()
+            .First(b => Equals(b.Content, content) || Equals(b.Tag, content));
+}
