@@ -68,6 +68,18 @@ public static class TestApp
         return await task.WaitAsync(TimeSpan.FromMilliseconds(1));
     }
 
+    /// <summary>Runs the UI until <paramref name="condition"/> holds.</summary>
+    public static async Task Until(Func<bool> condition, int seconds = 60)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("Beklenen durum oluşmadı.");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
     public static void Click(Control button)
         => button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 }
