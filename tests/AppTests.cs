@@ -87,7 +87,7 @@ public class PlatformTests
     {
         ((MacAppPaths)PlatformServices.Paths).EnsureConfigSeeded();
         var config = AppConfig.Load();
-        Assert.Equal(24725, config.Crm.LocalPort);
+        Assert.InRange(config.Crm.LocalPort, 1, 65535);
         Assert.Equal("PAROLANIZI_BURAYA_YAZIN", config.Tsa!.Password);
         Assert.True(config.Appearance!.Visible);
         var before = File.ReadAllText(PlatformServices.Paths.ConfigFile);

@@ -18,7 +18,7 @@ public static class Servers
         var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
         probe.Stop();
         var app = StubProgram.Create(new[] { "--urls", url, "--Tsa:CustomerNo", CustomerNo, "--Tsa:Password", Password });
-        app.StartAsync().GetAwaiter().GetResult();
+        Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
         return (app, url);
     });
 

@@ -7,6 +7,7 @@ using GaldaLor.App;
 using Xunit;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(GaldaLor.Tests.TestApp))]
+[assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GaldaLor.Tests;
@@ -26,6 +27,15 @@ public static class TestApp
     {
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
+        // The shipped galdalor.json, with the bridge on a free port so a running agent is not met.
+        var config = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "galdalor.json")))!;
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        config["crm"]!["localPort"] = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var data = Path.Combine(Home, "Library", "Application Support", "GaldaLor");
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "galdalor.json"), config.ToJsonString());
     }
 
     public static AppBuilder BuildAvaloniaApp()
@@ -69,10 +79,13 @@ public static class TestApp
     }
 
     /// <summary>Runs the UI until <paramref name="condition"/> holds.</summary>
-    public static async Task Until(Func<bool> condition, int seconds = 60)
+    public static Task Until(Func<bool> condition, int seconds = 60) => Until(() => Task.FromResult(condition()), seconds);
+
+    /// <summary>Runs the UI until <paramref name="condition"/> (which may ask a server) holds.</summary>
+    public static async Task Until(Func<Task<bool>> condition, int seconds = 60)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
+        while (!await condition())
         {
             if (DateTime.UtcNow > until) throw new TimeoutException("Beklenen durum oluşmadı.");
             Dispatcher.UIThread.RunJobs();

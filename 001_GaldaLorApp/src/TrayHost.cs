@@ -142,8 +142,9 @@ public sealed class TrayHost : IDisposable
 
     public void Notify(string message)
     {
-        // Long messages are cut to 57 characters plus an ellipsis to fit the tooltip.
-        _icon.ToolTipText = "LanbeVan e-İmza — " + Shorten(message);
+        // Long messages are cut to 57 characters plus an ellipsis to fit the tooltip. Pairing,
+        // revocation and job results call this off the UI thread, so the icon is updated there.
+        Dispatcher.UIThread.Post(() => _icon.ToolTipText = "LanbeVan e-İmza — " + Shorten(message));
         LogToFile(message);
 
         // Sistem bildirimi yalnızca macOS'ta osascript ile gösterilir.
