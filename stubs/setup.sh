@@ -26,3 +26,9 @@ put "$here/macos/security" /usr/bin/security GALDALOR_SECURITY_STAND_IN
 put "$here/macos/lsregister" \
   /System/Library/Frameworks/CoreServices.framework/Frameworks/LaunchServices.framework/Support/lsregister \
   GALDALOR_LSREGISTER_STAND_IN
+
+# Pkcs11Interop opens "libdl", which glibc 2.34+ ships only as libdl.so.2.
+for lib in /usr/lib/*-linux-gnu/libdl.so.2; do
+  [ -e "$lib" ] && [ ! -e "${lib%.2}" ] && $sudo ln -s libdl.so.2 "${lib%.2}"
+done
+true
