@@ -12,7 +12,7 @@ namespace GaldaLor.Tests;
 
 public class HeadlessCommandTests
 {
-    private static string Dump()
+    internal static string Dump()
     {
         var info = new ProcessStartInfo("/System/Library/Frameworks/CoreServices.framework/Frameworks/LaunchServices.framework/Support/lsregister", "-dump")
             { RedirectStandardOutput = true };

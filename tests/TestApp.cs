@@ -49,6 +49,11 @@ public static class TestApp
     public static void SetStatic(Type type, string property, object value)
         => type.GetProperty(property)!.SetValue(null, value);
 
+    public static Window[] OpenWindows()
+    {
+        lock (Opened) return Opened.ToArray();
+    }
+
     /// <summary>Runs the UI until a window of type <typeparamref name="T"/> has opened, and returns it.</summary>
     public static async Task<T> WaitForWindow<T>(int seconds = 20) where T : Window
     {
