@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
@@ -106,6 +107,17 @@ public class DesktopTests
         Click("Sunucu bağlantısını kaldır");
         Assert.False(GaldaLor.App.App.Crm!.IsPaired);
         Assert.False(DeviceKeyStore.HasCredentials);
+    }
+
+    [AvaloniaFact]
+    public async Task SecondTrayService_ExitsWhileTheRunningOneHoldsTheLock()
+    {
+        var info = new ProcessStartInfo("xvfb-run") { ArgumentList = { "-a", Path.Combine(AppContext.BaseDirectory, "galdalor"), "--tray" } };
+        info.Environment["HOME"] = TestApp.Home;
+        using var second = Process.Start(info)!;
+        await TestApp.Pump(second.WaitForExitAsync().ContinueWith(_ => true));
+
+        Assert.Equal(0, second.ExitCode);
     }
 
     [AvaloniaFact]

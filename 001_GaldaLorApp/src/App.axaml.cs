@@ -75,8 +75,9 @@ public partial class App : Avalonia.Application
         if (tray)
         {
             // With --tray, a second copy that cannot take the single-instance lock exits at once,
-            // so only one background service ever runs.
-            if (!TryBecomeResident()) Shutdown();
+            // so only one background service ever runs. The shutdown is queued until the main loop
+            // runs; shutting the lifetime down before it starts aborts the process.
+            if (!TryBecomeResident()) Dispatcher.UIThread.Post(Shutdown);
         }
         else
         {

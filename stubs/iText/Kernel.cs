@@ -19,7 +19,6 @@ namespace iText.Kernel.Geom
         public float GetRight() => _x + _width;
         public float GetTop() => _y + _height;
         public float GetWidth() => _width;
-        public float GetHeight() => _height;
 
         internal iTextSharp.text.Rectangle ToSharp() => new(GetLeft(), GetBottom(), GetRight(), GetTop());
     }
