@@ -103,9 +103,8 @@ namespace iText.Signatures
     public class OcspClientBouncyCastle : IOcspClient
     {
         private const string OcspOid = "1.3.6.1.5.5.7.48.1";
-        private readonly OCSPVerifier? _verifier;
-
-        public OcspClientBouncyCastle(OCSPVerifier? verifier) => _verifier = verifier;
+        /// <summary>The core passes no verifier; responses are not checked here.</summary>
+        public OcspClientBouncyCastle(OCSPVerifier? verifier) { }
 
         /// <returns>The encoded BasicOCSPResponse, or null when there is no responder or no good answer.</returns>
         public byte[]? GetEncoded(X509Certificate checkCert, X509Certificate issuerCert, string? url)
