@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using GaldaLor.App;
+using GaldaLor.Core.Protocol;
 using GaldaLor.Core.Signing;
 using GaldaLor.Core.Tsa;
 using Org.BouncyCastle.Asn1.Pkcs;
@@ -140,6 +141,13 @@ public class TimestampTests
             var zd = new TimeStampToken(new CmsSignedData(File.ReadAllBytes(output + ".zd")));
             Assert.Equal(SHA256.HashData(signed), zd.TimeStampInfo.GetMessageImprintDigest());
             window.Close();
+
+            // A link names no output outside the input's folder and no input that is not a PDF.
+            var elsewhere = Path.Combine(Directory.CreateTempSubdirectory().FullName, "x.pdf");
+            Assert.Throws<ArgumentException>(() => ImzaRequest.Parse(
+                $"imza://sign?in={Uri.EscapeDataString(Path.Combine(dir, "belge.pdf"))}&out={Uri.EscapeDataString(elsewhere)}"));
+            Assert.Throws<ArgumentException>(() => ImzaRequest.Parse(
+                $"imza://sign?in={Uri.EscapeDataString(Path.Combine(dir, "notlar.txt"))}"));
         }
         finally
         {

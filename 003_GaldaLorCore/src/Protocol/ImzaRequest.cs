@@ -92,9 +92,19 @@ public sealed class ImzaRequest
         if (string.IsNullOrWhiteSpace(inPath))
             throw new System.ArgumentException("'api' (web) veya 'in' (yerel dosya) parametrelerinden biri zorunlu.");
 
+        inPath = Path.GetFullPath(inPath);
+        if (!inPath.EndsWith(".pdf", System.StringComparison.OrdinalIgnoreCase))
+            throw new System.ArgumentException("'in' yalnızca bir PDF dosyası olabilir: " + inPath);
+
         var outPath = q.GetValueOrDefault("out");
         if (string.IsNullOrWhiteSpace(outPath))
             outPath = DefaultOutputPath(inPath);
+
+        // Çıktı, girdinin klasöründe kalan bir PDF olmalı; bağlantı başka bir dosyanın üzerine yazdıramaz.
+        outPath = Path.GetFullPath(outPath);
+        if (Path.GetDirectoryName(outPath) != Path.GetDirectoryName(inPath) ||
+            !outPath.EndsWith(".pdf", System.StringComparison.OrdinalIgnoreCase))
+            throw new System.ArgumentException("'out' girdi PDF'inin klasöründe bir PDF dosyası olmalı: " + outPath);
 
         return new ImzaRequest
         {
