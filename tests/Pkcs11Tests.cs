@@ -1,6 +1,10 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using GaldaLor.App;
 using GaldaLor.Core.Signing;
 using GaldaLor.Platform.Mac;
 using Net.Pkcs11Interop.Common;
@@ -87,6 +91,32 @@ public class Pkcs11Tests
 
         var offCard = new Pkcs11SigningIdentity("/yok/modul.so", 0, "", "", null, identity.Certificate);
         Assert.Throws<InvalidOperationException>(() => offCard.CreateSignature("SHA-256", ""));
+    }
+
+    [AvaloniaFact]
+    public async Task StatusWindowSigning_RemembersThePinOnlyAfterTheCardAcceptedIt()
+    {
+        var identity = Identity(0x01);
+        var window = new MainWindow();
+        window.Show();
+        var signWithPinRetry = typeof(MainWindow).GetMethod("SignWithPinRetryAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        async Task Sign(string typed)
+        {
+            var signing = (Task<bool>)signWithPinRetry.Invoke(window, new object[] { identity, new Func<string?, Task>(pin =>
+                Task.Run(() => new PdfSigningService().SignBytes(TestPdf.Make(), identity, pin, new SignOptions()))) })!;
+            var pad = await TestApp.WaitForWindow<PinPromptWindow>();
+            foreach (var digit in typed) TestApp.Click(pad.Button(digit.ToString()));
+            TestApp.Click(pad.FindControl<Button>("OkButton")!);
+            await TestApp.Pump(signing);
+        }
+        PinStore.Clear();
+
+        await Assert.ThrowsAsync<SmartCardPinException>(() => Sign("999999"));
+        Assert.False(PinStore.HasPin);
+        await Sign(Pin);
+        Assert.Equal(Pin, PinStore.TryLoad());
+        PinStore.Clear();
+        window.Close();
     }
 
     [Fact]

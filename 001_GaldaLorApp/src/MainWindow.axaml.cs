@@ -719,6 +719,7 @@ public partial class MainWindow : Window
     private async Task<bool> SignWithPinRetryAsync(ISigningIdentity identity, Func<string?, Task> signOnce)
     {
         var fromStore = false;
+        var remember = false;
         string? pin = null;
         if (identity.RequiresPin)
         {
@@ -744,16 +745,18 @@ public partial class MainWindow : Window
                 var pinWindow = new PinPromptWindow(identity.DisplayName);
                 if (!await pinWindow.ShowPromptAsync(this)) return false;
                 pin = pinWindow.Pin;
-                if (pinWindow.Remember && pin is not null)
-                {
-                    PinStore.Save(pin);
-                    Log("PIN bu bilgisayarda şifreli olarak kaydedildi.");
-                }
+                remember = pinWindow.Remember && pin is not null;
             }
 
             try
             {
                 await signOnce(pin);
+                // PIN yalnız kart kabul ettikten sonra kaydedilir; yanlış PIN hiç saklanmaz.
+                if (remember)
+                {
+                    PinStore.Save(pin!);
+                    Log("PIN bu bilgisayarda şifreli olarak kaydedildi.");
+                }
                 return true;
             }
             catch (SmartCardPinException ex) when (ex.Incorrect && fromStore)
