@@ -246,11 +246,11 @@ public partial class MainWindow : Window
             return FakeSigningIdentity.GetOrCreate(Log);
         }
 
-        var identities = new List<ISigningIdentity>(await Task.Run(() => Pkcs11TokenService.GetIdentities(Log)));
+        var identities = new List<ISigningIdentity>(await Task.Run(() => WithCardGate(() => Pkcs11TokenService.GetIdentities(Log))));
 
         // PIN'siz okumada sertifika gelmediyse ve kart takılıysa PIN ile açmayı dene.
         bool tokenPresent = identities.Count == 0 &&
-                            await Task.Run(() => Pkcs11TokenService.AnyTokenPresent(Log));
+                            await Task.Run(() => WithCardGate(() => Pkcs11TokenService.AnyTokenPresent(Log)));
         if (tokenPresent)
             await RevealLoginRequiredIdentitiesAsync(identities);
 
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
         var stored = PinStore.TryLoad();
         if (stored is not null)
         {
-            var reread = await Task.Run(() => Pkcs11TokenService.GetIdentities(Log, stored));
+            var reread = await Task.Run(() => WithCardGate(() => Pkcs11TokenService.GetIdentities(Log, stored)));
             if (reread.Count > 0)
             {
                 into.AddRange(reread);
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
         var pin = pinWindow.Pin;
         if (pin is null) return;
 
-        var fromPin = await Task.Run(() => Pkcs11TokenService.GetIdentities(Log, pin));
+        var fromPin = await Task.Run(() => WithCardGate(() => Pkcs11TokenService.GetIdentities(Log, pin)));
         if (fromPin.Count == 0)
         {
             Log("Girilen PIN ile de sertifika bulunamadı.");
@@ -750,7 +750,10 @@ public partial class MainWindow : Window
 
             try
             {
-                await signOnce(pin);
+                // Kart, sunucudan gelen işlerle aynı kilit altında kullanılır.
+                await SignJobRunner.CardGate.WaitAsync();
+                try { await signOnce(pin); }
+                finally { SignJobRunner.CardGate.Release(); }
                 // PIN yalnız kart kabul ettikten sonra kaydedilir; yanlış PIN hiç saklanmaz.
                 if (remember)
                 {

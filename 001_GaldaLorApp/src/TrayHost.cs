@@ -157,13 +157,13 @@ public sealed class TrayHost : IDisposable
             var script = $"display notification \"{message.Replace("\\", "\\\\").Replace("\"", "\\\"")}\" " +
                          $"with title \"{"LanbeVan e-İmza".Replace("\"", "\\\"")}\"";
             // Output is redirected so osascript does not write to this process's console; failures
-            // are ignored.
+            // are ignored. The process object and its pipes are released at once; osascript runs on.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/osascript")
             {
                 ArgumentList = { "-e", script },
                 RedirectStandardError = true,
                 RedirectStandardOutput = true,
-            });
+            })?.Dispose();
         }
         catch
         {
