@@ -70,48 +70,48 @@ public sealed class SmartCardMonitor : IDisposable
     {
         // Last seen event state per reader, passed back as the current state so GetStatusChange
         // blocks until something changes.
-        var counts = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
-        uint piiReaderState = 0;
+        var lastStates = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
+        uint pnpState = 0;
         while (!_stop)
         {
             var readers = PcSc.ListReaders(_ctx);
             var states = new List<PcSc.ReaderState>(readers.Count + 1);
             foreach (var reader in readers)
             {
-                counts.TryGetValue(reader, out var count);
-                states.Add(new PcSc.ReaderState(reader, count));
+                lastStates.TryGetValue(reader, out var last);
+                states.Add(new PcSc.ReaderState(reader, last));
             }
             // The PnP entry makes the wait also return when a reader is plugged in or removed, so
             // the reader list is rebuilt.
-            states.Add(new PcSc.ReaderState(@"\\?PnP?\Notification", piiReaderState));
+            states.Add(new PcSc.ReaderState(PcSc.PnpNotification, pnpState));
 
             // Infinite timeout; Dispose unblocks this through Cancel.
-            var rv = PcSc.GetStatusChange(_ctx, uint.MaxValue, states);
+            var rv = PcSc.GetStatusChange(_ctx, PcSc.Infinite, states);
             if (_stop) return;
-            if (rv == 0x80100002u) return;              // SCARD_E_CANCELLED
-            if (rv == 0x8010002Eu)                      // SCARD_E_NO_READERS_AVAILABLE
+            if (rv == PcSc.SCARD_E_CANCELLED) return;
+            if (rv == PcSc.SCARD_E_NO_READERS_AVAILABLE)
             {
                 UpdatePresence(false);
-                counts.Clear();
+                lastStates.Clear();
                 if (WaitStop(1500)) return;
                 continue;
             }
             // Any other error leaves Watch so Loop releases and re-establishes the context.
-            if (rv != 0u) return;
+            if (rv != PcSc.SCARD_S_SUCCESS) return;
 
             bool present = false;
             foreach (var state in states)
             {
                 // The changed bit is dropped so the value is a valid current state for the next
                 // call.
-                var ev = state.EventState & ~2u;   // SCARD_STATE_CHANGED bitini temizle
-                if (string.Equals(state.Reader, @"\\?PnP?\Notification", StringComparison.OrdinalIgnoreCase))
+                var ev = state.EventState & ~PcSc.SCARD_STATE_CHANGED;
+                if (string.Equals(state.Reader, PcSc.PnpNotification, StringComparison.OrdinalIgnoreCase))
                 {
                     // Okuyucu listesi değişimi: sonraki çağrıda önceki durum olarak verilir.
-                    piiReaderState = ev;
+                    pnpState = ev;
                     continue;
                 }
-                counts[state.Reader] = ev;
+                lastStates[state.Reader] = ev;
                 // A card in any reader counts as present.
                 if (state.CardPresent) present = true;
             }
