@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.Platform.Storage;
 using GaldaLor.App.Crm;
+using GaldaLor.Core.Crm;
 using GaldaLor.Core.Http;
 using GaldaLor.Core.Protocol;
 using GaldaLor.Core.Signing;
@@ -507,13 +508,13 @@ public partial class MainWindow : Window
             var from = u.Source == "sunucu" ? "Sunucudan" : "Tarayıcıdan";
             switch (u.Type)
             {
-                case "progress":
+                case WsTypes.Progress:
                     SetBusy($"{from} gelen belge işleniyor: {StageText(u.Stage)}");
                     break;
-                case "done":
+                case WsTypes.Done:
                     SetSuccess($"{from} gelen belge imzalandı ({u.Signer}).");
                     break;
-                case "error":
+                case WsTypes.Error:
                     SetError($"{from} gelen imza işi başarısız: {u.ErrorMessage}");
                     break;
             }
@@ -522,10 +523,10 @@ public partial class MainWindow : Window
 
     private static string StageText(string? stage) => stage switch
     {
-        "queued" => "sırada",
-        "downloading" => "belge indiriliyor",
-        "signing" => "imzalanıyor",
-        "uploading" => "sunucuya yükleniyor",
+        WsStages.Queued => "sırada",
+        WsStages.Downloading => "belge indiriliyor",
+        WsStages.Signing => "imzalanıyor",
+        WsStages.Uploading => "sunucuya yükleniyor",
         _ => "işleniyor",
     };
 

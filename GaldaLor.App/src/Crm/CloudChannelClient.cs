@@ -212,7 +212,7 @@ public sealed class CloudChannelClient
                     ms.Write(buffer, 0, result.Count);
                     // Messages over 32 KiB, or binary frames, abort the socket instead of being
                     // buffered. The server is expected to send only small JSON text messages.
-                    if (ms.Length > 32768)
+                    if (ms.Length > WsProtocol.MaxMessageBytes)
                     {
                         socket.Abort();
                         return false;
@@ -230,7 +230,7 @@ public sealed class CloudChannelClient
             {
                 // A message that fails to parse gets an error reply and the loop keeps reading.
                 // One malformed message does not drop the connection.
-                await TrySendAsync(WsProtocol.Create("error", new ErrorData(null, "bad_request",
+                await TrySendAsync(WsProtocol.Create(WsTypes.Error, new ErrorData(null, WsErrorCodes.BadRequest,
                     "Mesaj çözümlenemedi: " + parseError)));
                 continue;
             }

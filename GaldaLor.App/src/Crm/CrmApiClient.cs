@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using GaldaLor.Core.Crm;
 
 namespace GaldaLor.App.Crm;
 
@@ -142,7 +143,7 @@ public sealed class CrmApiException : Exception
     /// <summary>
     /// Cihaz iptal edilmiş — yeniden denenmemeli.
     /// </summary>
-    public bool IsDeviceRevoked => ServerCode == "device_revoked"
+    public bool IsDeviceRevoked => ServerCode == WsErrorCodes.DeviceRevoked
         || (StatusCode == HttpStatusCode.Unauthorized && ServerCode == null);
 
     public CrmApiException(HttpStatusCode statusCode, string? serverCode, string message)

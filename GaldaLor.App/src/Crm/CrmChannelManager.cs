@@ -62,9 +62,9 @@ public sealed class CrmChannelManager : IDisposable
     /// </summary>
     internal async Task<WsEnvelope?> HandleLocalMessageAsync(string? origin, WsEnvelope msg, Func<WsEnvelope, Task> push)
     {
-        if (msg.Version > 1)
+        if (msg.Version > WsProtocol.Version)
         {
-            return ErrorReply(msg, "unsupported_version", $"Desteklenmeyen protokol sürümü: {msg.Version}");
+            return ErrorReply(msg, WsErrorCodes.UnsupportedVersion, $"Desteklenmeyen protokol sürümü: {msg.Version}");
         }
 
         // Eşleşme sorgusu ve eşleşme isteği eşleşme dışı da gelebilir; sign yalnız eşleşilmiş
@@ -74,20 +74,20 @@ public sealed class CrmChannelManager : IDisposable
 
         switch (msg.Type)
         {
-            case "hello":
+            case WsTypes.Hello:
                 return BuildStatusEnvelope(full: paired, replyTo: msg.Id);
 
-            case "pair":
+            case WsTypes.Pair:
                 if (origin is null)
                 {
-                    return ErrorReply(msg, "bad_request", "Bu bağlantı üzerinden eşleşme yapılamaz (kaynak site bilgisi yok).");
+                    return ErrorReply(msg, WsErrorCodes.BadRequest, "Bu bağlantı üzerinden eşleşme yapılamaz (kaynak site bilgisi yok).");
                 }
                 return await HandlePairAsync(origin, msg);
 
-            case "sign":
+            case WsTypes.Sign:
                 if (!paired)
                 {
-                    return ErrorReply(msg, "not_paired", "Bu site bu bilgisayarla eşleşmiş değil.");
+                    return ErrorReply(msg, WsErrorCodes.NotPaired, "Bu site bu bilgisayarla eşleşmiş değil.");
                 }
                 // Timeout 0 is passed for browser jobs and 60 for server jobs; the runner decides
                 // what each value means for the PIN prompt.
@@ -104,11 +104,11 @@ public sealed class CrmChannelManager : IDisposable
                     }
                 }, source: "tarayıcı");
 
-            case "configUpdate":
-                return ErrorReply(msg, "unauthorized", "Ayar güncellemesi yalnız sunucu bağlantısından kabul edilir.");
+            case WsTypes.ConfigUpdate:
+                return ErrorReply(msg, WsErrorCodes.Unauthorized, "Ayar güncellemesi yalnız sunucu bağlantısından kabul edilir.");
 
             default:
-                return ErrorReply(msg, "bad_request", $"Bilinmeyen mesaj tipi: {msg.Type}");
+                return ErrorReply(msg, WsErrorCodes.BadRequest, $"Bilinmeyen mesaj tipi: {msg.Type}");
         }
     }
 
@@ -120,24 +120,24 @@ public sealed class CrmChannelManager : IDisposable
     /// </summary>
     internal Task HandleCloudMessageAsync(WsEnvelope msg)
     {
-        if (msg.Version > 1)
+        if (msg.Version > WsProtocol.Version)
         {
-            return SendCloudAsync(ErrorReply(msg, "unsupported_version", $"Desteklenmeyen protokol sürümü: {msg.Version}"));
+            return SendCloudAsync(ErrorReply(msg, WsErrorCodes.UnsupportedVersion, $"Desteklenmeyen protokol sürümü: {msg.Version}"));
         }
 
         switch (msg.Type)
         {
-            case "sign":
+            case WsTypes.Sign:
             {
                 var enqueueError = EnqueueSign(msg, pinPromptTimeoutSeconds: 60, source: "sunucu", emit: async envelope =>
                 {
                     await SendCloudAsync(envelope);
                     // Kullanıcı sunucudan imza istedi; sonucu balonla da bildir.
-                    if (envelope.Type == "done")
+                    if (envelope.Type == WsTypes.Done)
                     {
                         _tray.Notify($"Sunucu isteğiyle belge imzalandı ({envelope.DataAs<DoneData>()?.Signer}).");
                     }
-                    else if (envelope.Type == "error")
+                    else if (envelope.Type == WsTypes.Error)
                     {
                         _tray.Notify($"Sunucudan gelen imza işi başarısız: {envelope.DataAs<ErrorData>()?.Message}");
                     }
@@ -145,18 +145,18 @@ public sealed class CrmChannelManager : IDisposable
                 return enqueueError is not null ? SendCloudAsync(enqueueError) : Task.CompletedTask;
             }
 
-            case "configUpdate":
+            case WsTypes.ConfigUpdate:
                 return HandleConfigUpdateAsync(msg);
 
-            case "error":
+            case WsTypes.Error:
                 Log($"sunucudan hata mesajı: {msg.DataAs<ErrorData>()?.Message}");
                 return Task.CompletedTask;
 
-            case "status":
+            case WsTypes.Status:
                 return Task.CompletedTask;
 
             default:
-                return SendCloudAsync(ErrorReply(msg, "bad_request", $"Bilinmeyen mesaj tipi: {msg.Type}"));
+                return SendCloudAsync(ErrorReply(msg, WsErrorCodes.BadRequest, $"Bilinmeyen mesaj tipi: {msg.Type}"));
         }
     }
 
@@ -165,18 +165,18 @@ public sealed class CrmChannelManager : IDisposable
         var data = msg.DataAs<PairData>();
         if (data is null || string.IsNullOrWhiteSpace(data.ApiBase) || string.IsNullOrWhiteSpace(data.RegistrationToken))
         {
-            return ErrorReply(msg, "bad_request", "pair mesajında apiBase/registrationToken eksik.");
+            return ErrorReply(msg, WsErrorCodes.BadRequest, "pair mesajında apiBase/registrationToken eksik.");
         }
 
         if (!IsAllowedApiBase(data.ApiBase))
         {
-            return ErrorReply(msg, "bad_request", "apiBase geçersiz (http/https).");
+            return ErrorReply(msg, WsErrorCodes.BadRequest, "apiBase geçersiz (http/https).");
         }
 
         // Birden fazla tarayıcı penceresi aynı anda pair gönderse de tek eşleşme akışı çalışsın.
         if (!await _pairLock.WaitAsync(0))
         {
-            return ErrorReply(msg, "busy", "Başka bir eşleşme isteği sürüyor.");
+            return ErrorReply(msg, WsErrorCodes.Busy, "Başka bir eşleşme isteği sürüyor.");
         }
 
         try
@@ -195,8 +195,8 @@ public sealed class CrmChannelManager : IDisposable
                 {
                     Log($"eşleşme onaylanmadı ({origin}): {(timedOut ? "zaman aşımı" : "reddedildi")}");
                     return timedOut
-                        ? ErrorReply(msg, "pair_timeout", "Onay penceresi yanıtlanmadı.")
-                        : ErrorReply(msg, "pair_rejected", "Kullanıcı eşleşmeyi reddetti.");
+                        ? ErrorReply(msg, WsErrorCodes.PairTimeout, "Onay penceresi yanıtlanmadı.")
+                        : ErrorReply(msg, WsErrorCodes.PairRejected, "Kullanıcı eşleşmeyi reddetti.");
                 }
             }
 
@@ -210,14 +210,14 @@ public sealed class CrmChannelManager : IDisposable
             catch (Exception ex)
             {
                 Log($"cihaz kaydı başarısız ({data.ApiBase}): {ex.Message}");
-                return ErrorReply(msg, "pair_failed", $"Cihaz kaydı yapılamadı: {ex.Message}");
+                return ErrorReply(msg, WsErrorCodes.PairFailed, $"Cihaz kaydı yapılamadı: {ex.Message}");
             }
 
             // Sunucunun bildirdiği ws adresi apiBase'in şemasıyla hizalanır.
             var alignedWs = AlignWsUrl(reg.WsUrl, data.ApiBase);
             if (alignedWs is null)
             {
-                return ErrorReply(msg, "pair_failed", "Sunucunun bildirdiği bağlantı adresi geçersiz.");
+                return ErrorReply(msg, WsErrorCodes.PairFailed, "Sunucunun bildirdiği bağlantı adresi geçersiz.");
             }
 
             // The old channel is stopped only after registration and ws validation succeed, so a
@@ -243,7 +243,7 @@ public sealed class CrmChannelManager : IDisposable
             // PIN kaydı yanıtın gönderilmesini geciktirmemeli: istemci "paired" cevabını
             // beklerken PIN balonu açık kalırsa gereksiz bir timeout yaşanır.
             _ = Task.Run(CollectPinAfterPairingAsync);
-            return WsProtocol.Create("paired", new PairedData(reg.DeviceId, string.IsNullOrWhiteSpace(config.CrmName) ? null : config.CrmName), msg.Id);
+            return WsProtocol.Create(WsTypes.Paired, new PairedData(reg.DeviceId, string.IsNullOrWhiteSpace(config.CrmName) ? null : config.CrmName), msg.Id);
         }
         finally
         {
@@ -260,13 +260,13 @@ public sealed class CrmChannelManager : IDisposable
         var data = msg.DataAs<ConfigUpdateData>();
         if (data is null)
         {
-            await SendCloudAsync(ErrorReply(msg, "bad_request", "configUpdate yükü boş."));
+            await SendCloudAsync(ErrorReply(msg, WsErrorCodes.BadRequest, "configUpdate yükü boş."));
             return;
         }
 
         if (data.ApiBase is not null && !IsAllowedApiBase(data.ApiBase))
         {
-            await SendCloudAsync(ErrorReply(msg, "bad_request", "apiBase geçersiz (http/https)."));
+            await SendCloudAsync(ErrorReply(msg, WsErrorCodes.BadRequest, "apiBase geçersiz (http/https)."));
             return;
         }
 
@@ -281,7 +281,7 @@ public sealed class CrmChannelManager : IDisposable
             resolvedWs = AlignWsUrl(data.WsUrl, effectiveApiBase);
             if (resolvedWs is null)
             {
-                await SendCloudAsync(ErrorReply(msg, "bad_request", "wsUrl geçersiz."));
+                await SendCloudAsync(ErrorReply(msg, WsErrorCodes.BadRequest, "wsUrl geçersiz."));
                 return;
             }
         }
@@ -347,7 +347,7 @@ public sealed class CrmChannelManager : IDisposable
         var data = msg.DataAs<SignData>();
         if (data is null || string.IsNullOrWhiteSpace(data.JobId) || string.IsNullOrWhiteSpace(data.JobToken))
         {
-            return ErrorReply(msg, "bad_request", "sign mesajında jobId/jobToken eksik.");
+            return ErrorReply(msg, WsErrorCodes.BadRequest, "sign mesajında jobId/jobToken eksik.");
         }
 
         // Every envelope from the runner goes to JobUpdated before it reaches the channel, so the
@@ -377,16 +377,16 @@ public sealed class CrmChannelManager : IDisposable
         {
             switch (env.Type)
             {
-                case "progress":
-                    JobUpdated?.Invoke(new JobUpdate(source, env.DataAs<ProgressData>()?.JobId, "progress", env.DataAs<ProgressData>()?.Stage, null, null));
+                case WsTypes.Progress:
+                    JobUpdated?.Invoke(new JobUpdate(source, env.DataAs<ProgressData>()?.JobId, WsTypes.Progress, env.DataAs<ProgressData>()?.Stage, null, null));
                     break;
-                case "done":
+                case WsTypes.Done:
                     var done = env.DataAs<DoneData>();
-                    JobUpdated?.Invoke(new JobUpdate(source, done?.JobId, "done", null, done?.Signer, null));
+                    JobUpdated?.Invoke(new JobUpdate(source, done?.JobId, WsTypes.Done, null, done?.Signer, null));
                     break;
-                case "error":
+                case WsTypes.Error:
                     var err = env.DataAs<ErrorData>();
-                    JobUpdated?.Invoke(new JobUpdate(source, err?.JobId, "error", null, null, err?.Message));
+                    JobUpdated?.Invoke(new JobUpdate(source, err?.JobId, WsTypes.Error, null, null, err?.Message));
                     break;
             }
         }
@@ -435,7 +435,7 @@ public sealed class CrmChannelManager : IDisposable
                 ConnState: ConnStateText(CloudState));
         }
 
-        return WsProtocol.Create("status", data, replyTo);
+        return WsProtocol.Create(WsTypes.Status, data, replyTo);
     }
 
     /// <summary>
@@ -562,7 +562,7 @@ public sealed class CrmChannelManager : IDisposable
     }
 
     private static WsEnvelope ErrorReply(WsEnvelope msg, string code, string message, string? jobId = null)
-        => WsProtocol.Create("error", new ErrorData(jobId, code, message), msg.Id);
+        => WsProtocol.Create(WsTypes.Error, new ErrorData(jobId, code, message), msg.Id);
 
     /// <summary>
     /// Falls back to the raw origin text when it cannot be parsed.
@@ -657,7 +657,7 @@ public static class DeviceKeyStore
 
     private static ISecretStore Store => PlatformServices.Secrets;
 
-    public static bool HasCredentials => Store.Has("device");
+    public static bool HasCredentials => Store.Has(SecretNames.DeviceKey);
 
     public static void Save(Credentials credentials)
     {
@@ -666,7 +666,7 @@ public static class DeviceKeyStore
         var bytes = JsonSerializer.SerializeToUtf8Bytes(credentials);
         try
         {
-            Store.Save("device", bytes);
+            Store.Save(SecretNames.DeviceKey, bytes);
         }
         finally
         {
@@ -676,7 +676,7 @@ public static class DeviceKeyStore
 
     public static Credentials? TryLoad()
     {
-        byte[]? bytes = Store.TryLoad("device");
+        byte[]? bytes = Store.TryLoad(SecretNames.DeviceKey);
         if (bytes is null)
         {
             return null;
@@ -699,5 +699,5 @@ public static class DeviceKeyStore
         }
     }
 
-    public static void Clear() => Store.Clear("device");
+    public static void Clear() => Store.Clear(SecretNames.DeviceKey);
 }

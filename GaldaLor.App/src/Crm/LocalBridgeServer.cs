@@ -127,7 +127,7 @@ public sealed class LocalBridgeServer : IDisposable
                 // next one.
                 if ((envelope = WsProtocol.TryParse(text, out error)) == null)
                 {
-                    await Send(WsProtocol.Create("error", new ErrorData(null, "bad_request", "Mesaj çözümlenemedi: " + error)));
+                    await Send(WsProtocol.Create(WsTypes.Error, new ErrorData(null, WsErrorCodes.BadRequest, "Mesaj çözümlenemedi: " + error)));
                     continue;
                 }
 
@@ -189,7 +189,7 @@ public sealed class LocalBridgeServer : IDisposable
             message.Write(buffer, 0, result.Count);
             // The check runs after each fragment is appended. Exactly 32768 bytes is accepted, and
             // anything larger closes the connection.
-            if (message.Length > 32 * 1024)   // asistan mesajları küçük; büyük gövde = sorun
+            if (message.Length > WsProtocol.MaxMessageBytes)   // asistan mesajları küçük; büyük gövde = sorun
             {
                 await socket.CloseAsync(WebSocketCloseStatus.MessageTooBig, "", CancellationToken.None);
                 return null;

@@ -83,7 +83,7 @@ public sealed partial class SignJobRunner
             // waiting.
             if (_pending >= MaxQueued)
             {
-                errorCode = "busy";
+                errorCode = WsErrorCodes.Busy;
                 return false;
             }
             _active.Add(jobId);
@@ -103,7 +103,7 @@ public sealed partial class SignJobRunner
         {
             // Reported before waiting on the card, so the caller learns the job was accepted even
             // while another job holds the gate.
-            await EmitSafeAsync(job, "progress", new ProgressData(jobId, "queued"));
+            await EmitSafeAsync(job, WsTypes.Progress, new ProgressData(jobId, WsStages.Queued));
             await CardGate.WaitAsync();
             try
             {
@@ -119,8 +119,8 @@ public sealed partial class SignJobRunner
             _log?.Invoke($"[is {jobId}] beklenmeyen hata: {ex}");
             // Any unexpected failure still ends in a cached error result, so a retry does not run
             // the job again.
-            await CompleteAsync(job, "error",
-                new ErrorData(jobId, "sign_failed", ex.Message));
+            await CompleteAsync(job, WsTypes.Error,
+                new ErrorData(jobId, WsErrorCodes.SignFailed, ex.Message));
         }
         finally
         {
@@ -144,26 +144,26 @@ public sealed partial class SignJobRunner
         // before any network call.
         if (!crm.IsPaired || credentials is null)
         {
-            await CompleteAsync(job, "error",
-                new ErrorData(data.JobId, "not_paired", "Sunucu bağlantısı kurulmamış."));
+            await CompleteAsync(job, WsTypes.Error,
+                new ErrorData(data.JobId, WsErrorCodes.NotPaired, "Sunucu bağlantısı kurulmamış."));
             return;
         }
 
         using var api = new CrmApiClient();
 
         byte[] pdf;
-        await EmitSafeAsync(job, "progress", new ProgressData(data.JobId, "downloading"));
+        await EmitSafeAsync(job, WsTypes.Progress, new ProgressData(data.JobId, WsStages.Downloading));
         try
         {
             pdf = await api.DownloadJobPdfAsync(crm.ApiBase, credentials, data.JobId, data.JobToken);
         }
         catch (Exception ex)
         {
-            await FailFromApiAsync(job, ex, "download_failed");
+            await FailFromApiAsync(job, ex, WsErrorCodes.DownloadFailed);
             return;
         }
 
-        await EmitSafeAsync(job, "progress", new ProgressData(data.JobId, "signing"));
+        await EmitSafeAsync(job, WsTypes.Progress, new ProgressData(data.JobId, WsStages.Signing));
         HeadlessSigner.Result result;
         try
         {
@@ -173,24 +173,24 @@ public sealed partial class SignJobRunner
         }
         catch (JobFailedException jf)
         {
-            await CompleteAsync(job, "error",
+            await CompleteAsync(job, WsTypes.Error,
                 new ErrorData(data.JobId, jf.Code, jf.Message));
             return;
         }
 
-        await EmitSafeAsync(job, "progress", new ProgressData(data.JobId, "uploading"));
+        await EmitSafeAsync(job, WsTypes.Progress, new ProgressData(data.JobId, WsStages.Uploading));
         try
         {
             await api.UploadSignedAsync(crm.ApiBase, credentials, data.JobId, data.JobToken, result.SignedPdf, result.Zd);
         }
         catch (Exception ex)
         {
-            await FailFromApiAsync(job, ex, "upload_failed");
+            await FailFromApiAsync(job, ex, WsErrorCodes.UploadFailed);
             return;
         }
 
         // Local time with offset is recorded as the completion moment.
-        await CompleteAsync(job, "done", new DoneData(data.JobId, result.SignerName, DateTimeOffset.Now));
+        await CompleteAsync(job, WsTypes.Done, new DoneData(data.JobId, result.SignerName, DateTimeOffset.Now));
         _log?.Invoke($"[is {data.JobId}] imzalandi: {result.SignerName}");
     }
 
@@ -216,14 +216,14 @@ public sealed partial class SignJobRunner
         var jobId = job.Data.JobId;
         if (ex is CrmApiException { IsDeviceRevoked: true })
         {
-            await CompleteAsync(job, "error",
-                new ErrorData(jobId, "device_revoked", ex.Message));
+            await CompleteAsync(job, WsTypes.Error,
+                new ErrorData(jobId, WsErrorCodes.DeviceRevoked, ex.Message));
             // Raised after the error is cached and sent, so listeners react once the caller
             // already has the outcome.
             DeviceRevoked?.Invoke();
             return;
         }
-        await CompleteAsync(job, "error", new ErrorData(jobId, fallbackCode, ex.Message));
+        await CompleteAsync(job, WsTypes.Error, new ErrorData(jobId, fallbackCode, ex.Message));
     }
 
     private async Task CompleteAsync(Job job, string type, object payload)
