@@ -10,20 +10,20 @@ public static class PinStore
 {
     private static ISecretStore Store => PlatformServices.Secrets;
 
-    public static bool HasPin => Store.Has("pin");
+    public static bool HasPin => Store.Has(SecretNames.CardPin);
 
     public static void Save(string pin)
     {
         // The plaintext UTF-8 copy is zeroed after saving, even if the store throws, so it does
         // not linger in memory.
         var bytes = System.Text.Encoding.UTF8.GetBytes(pin);
-        try { Store.Save("pin", bytes); }
+        try { Store.Save(SecretNames.CardPin, bytes); }
         finally { Array.Clear(bytes); }
     }
 
     public static string? TryLoad()
     {
-        var bytes = Store.TryLoad("pin");
+        var bytes = Store.TryLoad(SecretNames.CardPin);
         // Null means nothing is saved; callers then prompt for the PIN.
         if (bytes is null) return null;
         try { return System.Text.Encoding.UTF8.GetString(bytes); }
@@ -33,7 +33,7 @@ public static class PinStore
     public static void Clear()
     {
         // Failure is only logged so that the tray menu action never throws.
-        try { Store.Clear("pin"); }
+        try { Store.Clear(SecretNames.CardPin); }
         catch (Exception ex) { Diagnostics.Log($"PIN kaydi silinemedi: {ex.Message}"); }
     }
 }

@@ -70,7 +70,7 @@ static class Program
             case "--forget-pin":
                 // Clears the store directly instead of PinStore.Clear, so a failure here
                 // propagates instead of being logged.
-                PlatformServices.Secrets.Clear("pin");
+                PlatformServices.Secrets.Clear(SecretNames.CardPin);
                 return true;
             default:
                 return false;

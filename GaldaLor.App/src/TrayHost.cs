@@ -24,7 +24,7 @@ public sealed class TrayHost : IDisposable
         _icon = new TrayIcon
         {
             Icon = LoadIcon(),
-            ToolTipText = "LanbeVan e-İmza — hazır",
+            ToolTipText = $"{AppIdentity.DisplayName} — hazır",
             IsVisible = true,
         };
         _icon.Clicked += (_, _) => App.ShowStatusWindow();
@@ -130,21 +130,20 @@ public sealed class TrayHost : IDisposable
     {
         if (!crm.IsPaired)
             return "kurulmadı";
-        var st = crm.CloudState switch
+        return crm.CloudState switch
         {
             CloudChannelClient.ConnState.Connected     => "bağlı",
             CloudChannelClient.ConnState.Connecting    => "bağlanıyor…",
             CloudChannelClient.ConnState.Unreachable   => "sunucuya ulaşılamıyor",
             _                                          => "bağlı değil",
         };
-        return st;
     }
 
     public void Notify(string message)
     {
         // Long messages are cut to 57 characters plus an ellipsis to fit the tooltip. Pairing,
         // revocation and job results call this off the UI thread, so the icon is updated there.
-        Dispatcher.UIThread.Post(() => _icon.ToolTipText = "LanbeVan e-İmza — " + Shorten(message));
+        Dispatcher.UIThread.Post(() => _icon.ToolTipText = AppIdentity.DisplayName + " — " + Shorten(message));
         LogToFile(message);
 
         // Sistem bildirimi yalnızca macOS'ta osascript ile gösterilir.
@@ -155,7 +154,7 @@ public sealed class TrayHost : IDisposable
             // Backslashes are escaped before quotes so the message cannot end the AppleScript
             // string early.
             var script = $"display notification \"{message.Replace("\\", "\\\\").Replace("\"", "\\\"")}\" " +
-                         $"with title \"{"LanbeVan e-İmza".Replace("\"", "\\\"")}\"";
+                         $"with title \"{AppIdentity.DisplayName.Replace("\"", "\\\"")}\"";
             // Output is redirected so osascript does not write to this process's console; failures
             // are ignored. The process object and its pipes are released at once; osascript runs on.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/osascript")
