@@ -189,8 +189,7 @@ public static class CertificateChainBuilder
     {
         try
         {
-            var p2 = new X509CertificateParser();
-            foreach (var c in p2.ReadCertificates(new MemoryStream(bytes)))
+            foreach (var c in new X509CertificateParser().ReadCertificates(new MemoryStream(bytes)))
                 into.Add(c);
         }
         catch { }

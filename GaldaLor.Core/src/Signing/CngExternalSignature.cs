@@ -38,10 +38,8 @@ public sealed class CngExternalSignature : IExternalSignature
             return ecdsa.SignData(message, hashName, DSASignatureFormat.Rfc3279DerSequence);
         }
 
-        var rsa = _certificate.GetRSAPrivateKey()
-                  ?? throw new CryptographicException("RSA ozel anahtari alinamadi.");
-        // Disposes the key handle after signing, like the ECDSA branch.
-        using var _ = rsa;
+        using var rsa = _certificate.GetRSAPrivateKey()
+                        ?? throw new CryptographicException("RSA ozel anahtari alinamadi.");
         return rsa.SignData(message, hashName, RSASignaturePadding.Pkcs1);
     }
 

@@ -161,39 +161,39 @@ public sealed class PdfSigningService
         {
             var ltv = new LtvVerification(doc);
             // Passing a null verifier makes the OCSP client skip checking the response it fetches.
-            IOcspClient ocspClient = new OcspClientBouncyCastle((OCSPVerifier?)null);
+            IOcspClient ocspClient = new OcspClientBouncyCastle(null);
             ICrlClient crlClient = new CrlClientOnline();
 
-            var imzaLar = new SignatureUtil(doc);
-            foreach (var sigName in imzaLar.GetSignatureNames())
+            var imzalar = new SignatureUtil(doc);
+            foreach (var sigName in imzalar.GetSignatureNames())
             {
-                var sigPkcs7 = imzaLar.ReadSignatureData(sigName);
-                var sifrelemeCertOcsp = new List<byte[]>();
-                var sifrelemeCertCrl = new List<byte[]>();
-                var sifrelemeCertlar = new List<byte[]>();
+                var sigPkcs7 = imzalar.ReadSignatureData(sigName);
+                var ocspYanitlari = new List<byte[]>();
+                var crlVerileri = new List<byte[]>();
+                var zincirSertifikalari = new List<byte[]>();
 
                 var sigCert = sigPkcs7.GetSigningCertificate();
                 if (sigCert is not null)
                 {
                     var yaprak = new X509CertificateParser().ReadCertificate(sigCert.GetEncoded());
                     var sigChain = CertificateChainBuilder.Resolve(yaprak, null, log);
-                    CollectChainValidation(sigChain, ocspClient, crlClient, sifrelemeCertOcsp, sifrelemeCertCrl, sifrelemeCertlar, log);
+                    CollectChainValidation(sigChain, ocspClient, crlClient, ocspYanitlari, crlVerileri, zincirSertifikalari, log);
                 }
                 var tsaCert = TryGetTsaCertificate(sigPkcs7, log);
                 if (tsaCert is not null)
                 {
                     var tsaChain = CertificateChainBuilder.Resolve(tsaCert, null, log);
-                    CollectChainValidation(tsaChain, ocspClient, crlClient, sifrelemeCertOcsp, sifrelemeCertCrl, sifrelemeCertlar, log);
+                    CollectChainValidation(tsaChain, ocspClient, crlClient, ocspYanitlari, crlVerileri, zincirSertifikalari, log);
                 }
 
                 // If a signature yields neither OCSP nor CRL data, it gets no VRI entry and keeps
                 // its earlier level; the other signatures still proceed.
-                if (sifrelemeCertOcsp.Count == 0 && sifrelemeCertCrl.Count == 0)
+                if (ocspYanitlari.Count == 0 && crlVerileri.Count == 0)
                 {
                     log?.Invoke($"'{sigName}' için iptal verisi toplanamadı → LTV eklenmedi (B-T kaldı).");
                     continue;
                 }
-                if (ltv.AddVerification(sigName, sifrelemeCertOcsp, sifrelemeCertCrl, sifrelemeCertlar)) ++eklenen;
+                if (ltv.AddVerification(sigName, ocspYanitlari, crlVerileri, zincirSertifikalari)) ++eklenen;
                 else log?.Invoke($"'{sigName}' için iptal verisi toplanamadı → LTV eklenmedi (B-T kaldı).");
             }
             // Merge writes the DSS only when at least one entry was added; otherwise the update is
@@ -213,16 +213,16 @@ public sealed class PdfSigningService
         IReadOnlyList<X509Certificate> chain,
         IOcspClient ocspClient,
         ICrlClient crlClient,
-        List<byte[]> sifrelemeCertOcsp,
-        List<byte[]> sifrelemeCertCrl,
-        List<byte[]> sifrelemeCertlar,
+        List<byte[]> ocspYanitlari,
+        List<byte[]> crlVerileri,
+        List<byte[]> zincirSertifikalari,
         Action<string>? log)
     {
         // The shared lists accumulate data across the signer and TSA chains, so certificates may
         // be repeated.
         for (var i = 0; i < chain.Count; i++)
         {
-            sifrelemeCertlar.Add(chain[i].GetEncoded());
+            zincirSertifikalari.Add(chain[i].GetEncoded());
             // The last element is taken to be the root; a one-element chain adds only its
             // certificate and fetches no revocation data.
             if (i == chain.Count - 1) break; // kök: OCSP/CRL aranmaz
@@ -233,7 +233,7 @@ public sealed class PdfSigningService
             try
             {
                 var ocsp = ocspClient.GetEncoded(cert, parent, null);
-                if (ocsp is not null) sifrelemeCertOcsp.Add(ocsp);
+                if (ocsp is not null) ocspYanitlari.Add(ocsp);
             }
             catch (Exception ex)
             {
@@ -243,7 +243,7 @@ public sealed class PdfSigningService
             {
                 var crl = crlClient.GetEncoded(cert, null);
                 // The CRL client can return several CRLs, so all of them are added.
-                if (crl is not null) sifrelemeCertCrl.AddRange(crl);
+                if (crl is not null) crlVerileri.AddRange(crl);
             }
             catch (Exception ex)
             {
@@ -267,7 +267,7 @@ public sealed class PdfSigningService
             // The encoded token bytes are obtained through reflection and re-parsed with
             // BouncyCastle to read the certificates and SignerID; without them the method returns
             // null.
-            var encodedMethod = token.GetType().GetMethod("GetEncoded", System.Type.EmptyTypes);
+            var encodedMethod = token.GetType().GetMethod("GetEncoded", Type.EmptyTypes);
             if (encodedMethod is not null)
             {
                 rawToken = encodedMethod.Invoke(token, null) as byte[];
@@ -278,15 +278,15 @@ public sealed class PdfSigningService
             // Only the first certificate that matches the SignerID is used.
             foreach (var cert in bcToken.GetCertificates().EnumerateMatches(bcToken.SignerID))
             {
-                return (X509Certificate)cert;
+                return cert;
             }
             // When the token carries no TSA certificate, the signer is matched against the
             // embedded KamuSM certificates.
-            var kamuScmEslesme = KamuSmTrust.MatchTsa(bcToken.SignerID);
-            if (kamuScmEslesme is not null)
+            var kamuSmEslesme = KamuSmTrust.MatchTsa(bcToken.SignerID);
+            if (kamuSmEslesme is not null)
             {
-                log?.Invoke($"TSA sertifikası jetonda yok; gömülü KamuSM sertifikasıyla eşleşti: {kamuScmEslesme.SubjectDN}");
-                return kamuScmEslesme;
+                log?.Invoke($"TSA sertifikası jetonda yok; gömülü KamuSM sertifikasıyla eşleşti: {kamuSmEslesme.SubjectDN}");
+                return kamuSmEslesme;
             }
             log?.Invoke("TSA sertifikası jetonda yok ve gömülü KamuSM sertifikalarıyla eşleşmedi.");
         }
@@ -329,9 +329,8 @@ public sealed class PdfSigningService
 
         var width = look.Width;
         var height = look.Height;
-        // Despite its name, this value is the lower-left y coordinate: the page bottom plus the
-        // vertical margin.
-        var llx = pageSize.GetBottom() + look.MarginY;
+        // The lower-left y coordinate: the page bottom plus the vertical margin.
+        var lly = pageSize.GetBottom() + look.MarginY;
 
         float x;
         // Any value other than "left" or "center", case-insensitive, falls back to right
@@ -351,7 +350,7 @@ public sealed class PdfSigningService
         }
 
         appearance.SetPageNumber(pageIndex);
-        appearance.SetPageRect(new Rectangle(x, llx, width, height));
+        appearance.SetPageRect(new Rectangle(x, lly, width, height));
 
         var font = TryLoadFont(look.FontPath);
         var name = string.IsNullOrWhiteSpace(look.SignerName) ? GetCommonName(certificate) : look.SignerName;

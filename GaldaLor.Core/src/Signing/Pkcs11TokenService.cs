@@ -162,12 +162,12 @@ public static class Pkcs11TokenService
         // Serial and label stay empty if token info cannot be read; an empty label is later shown
         // as "Akilli kart".
         string serial = "";
-        string token = "";
+        string label = "";
         try
         {
             var info = slot.GetTokenInfo();
             serial = info.SerialNumber?.Trim() ?? "";
-            token = info.Label?.Trim('\0', ' ') ?? "";
+            label = info.Label?.Trim('\0', ' ') ?? "";
         }
         catch (Exception ex)
         {
@@ -228,13 +228,13 @@ public static class Pkcs11TokenService
                 // Sertifika nesnesinin CKA_ID'si; okunamazsa null bırakılır.
                 byte[]? ckaId = certAttrs[1].CannotBeRead ? null : certAttrs[1].GetValueAsByteArray();
 
-                identities.Add(new Pkcs11SigningIdentity(libraryPath, slotId, serial, string.IsNullOrEmpty(token) ? "Akilli kart" : token, ckaId, leaf));
+                identities.Add(new Pkcs11SigningIdentity(libraryPath, slotId, serial, string.IsNullOrEmpty(label) ? "Akilli kart" : label, ckaId, leaf));
             }
         }
         finally
         {
             if (log != null)
-                log($"  slot {slotId}: token='{(string.IsNullOrEmpty(token) ? "?" : token)}' seri={serial} login={loggedIn} → {identities.Count - before} sertifika");
+                log($"  slot {slotId}: token='{(string.IsNullOrEmpty(label) ? "?" : label)}' seri={serial} login={loggedIn} → {identities.Count - before} sertifika");
             // Logout only runs after a successful login; the session itself is disposed by the
             // using declaration in every case.
             if (loggedIn)

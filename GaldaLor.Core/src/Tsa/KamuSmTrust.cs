@@ -15,9 +15,9 @@ internal static class KamuSmTrust
     /// <summary>
     /// Certificates are loaded once, on first use, and shared afterwards.
     /// </summary>
-    private static readonly Lazy<IReadOnlyList<X509Certificate>> Lazy = new(Load);
+    private static readonly Lazy<IReadOnlyList<X509Certificate>> Certificates = new(Load);
 
-    public static IReadOnlyList<X509Certificate> TsaCertificates => Lazy.Value;
+    public static IReadOnlyList<X509Certificate> TsaCertificates => Certificates.Value;
 
     /// <summary>Yanıttaki imzacı kimliği bilinen bir TSA ile eşleşiyorsa o sertifikayı döndürür.</summary>
     public static X509Certificate? MatchTsa(SignerID signerId)
