@@ -1,7 +1,7 @@
 namespace GaldaLor.Platform;
 
 /// <summary>
-/// imzamasa:// protokol kaydı.
+/// imza:// protokol kaydı.
 /// </summary>
 public interface IProtocolRegistrar
 {

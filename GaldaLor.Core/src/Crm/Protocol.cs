@@ -3,12 +3,12 @@ using System.Text.Json.Serialization;
 
 namespace GaldaLor.Core.Crm;
 
-/// <summary>Hello so'rovi — kim ekanimizni ko'rsatamiz.</summary>
+/// <summary>Hello isteği — istemci kendini tanıtır.</summary>
 public sealed record HelloData(string Client);
 
 /// <summary>
-/// Qurilma holati: ilova, versiya, pairing, eIMZO kartasi bormi,
-/// PIN saqlanganmi va tarmoq rejimi.
+/// Cihaz durumu: uygulama, sürüm, eşleşme, e-imza kartı takılı mı,
+/// PIN kayıtlı mı ve bağlantı durumu.
 /// </summary>
 public sealed record StatusData(
     string App, string Version, bool Paired,
@@ -16,24 +16,24 @@ public sealed record StatusData(
     bool? CardPresent = null, bool? PinStored = null,
     string? ConnState = null);
 
-/// <summary>Pairing so'rovi — registration token.</summary>
+/// <summary>Eşleşme isteği — kayıt jetonu.</summary>
 public sealed record PairData(string ApiBase, string RegistrationToken, string CrmName);
 
-/// <summary>Pairing javobi.</summary>
+/// <summary>Eşleşme yanıtı.</summary>
 public sealed record PairedData(string DeviceId, string CrmName);
 
-/// <summary>Imzolash so'rovi.</summary>
+/// <summary>İmzalama isteği.</summary>
 public sealed record SignData(
     string JobId, string JobToken,
     string? Reason = null, string? Location = null,
     bool? Visible = null, bool? Tsa = null,
     string? Thumbprint = null);
 
-/// <summary>Bosqich holati.</summary>
+/// <summary>Aşama durumu.</summary>
 public sealed record ProgressData(string JobId, string Stage);
 
-/// <summary>Imzolash natijasi.</summary>
+/// <summary>İmzalama sonucu.</summary>
 public sealed record DoneData(string JobId, string Signer, DateTimeOffset SignedAt);
 
-/// <summary>Xato xabari.</summary>
+/// <summary>Hata mesajı.</summary>
 public sealed record ErrorData(string JobId, string Code, string Message);

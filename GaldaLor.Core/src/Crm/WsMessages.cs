@@ -72,9 +72,9 @@ namespace GaldaLor.Core.Crm
 
     /// <summary>
     /// Payload of the <c>configUpdate</c> message (docs/websocket-protocol.md §2.2):
-    /// carries one or more changed <c>eimza-191.ini</c> settings to the agent. Only
+    /// carries one or more changed <c>crm</c> settings of <c>galdalor.json</c> to the agent. Only
     /// the provided members are changed — WS v1 allows changing exactly these two
-    /// keys and nothing else (<see cref="IniWriter"/>).
+    /// keys and nothing else.
     /// </summary>
     public sealed record ConfigUpdateData(string? ApiBase = null, string? WsUrl = null);
 }
