@@ -96,7 +96,7 @@ public partial class App : Avalonia.Application
     private static bool ProbeModuleSeesCard(string modulePath)
     {
         // Any failure counts as "card not seen", so one faulty module cannot stop the calibration.
-        try { return Core.Signing.Pkcs11TokenService.AnyTokenPresent(Diagnostics.Log); }
+        try { return Pkcs11TokenService.AnyTokenPresent(Diagnostics.Log); }
         catch { return false; }
     }
 
@@ -199,7 +199,7 @@ public partial class App : Avalonia.Application
                 "eski-sunucu.example"),
             "cert" => new CertificatePickerWindow(new ISigningIdentity[]
             {
-                GaldaLor.Core.Signing.FakeSigningIdentity.GetOrCreate(null)
+                FakeSigningIdentity.GetOrCreate(null)
             }),
             _ => new PinPromptWindow("ÖRNEK KULLANICI", null, null, 0)
         };

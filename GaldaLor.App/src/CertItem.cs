@@ -3,7 +3,7 @@ using Avalonia.Media;
 namespace GaldaLor.App;
 
 /// <summary>
-/// Display row for the certificate details window: an optional icon plus name and detail text, both
+/// Display row for the certificate picker window: an optional icon plus name and detail text, both
 /// defaulting to empty.
 /// </summary>
 public class CertItem

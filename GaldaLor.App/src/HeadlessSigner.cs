@@ -75,8 +75,7 @@ public static class HeadlessSigner
         // Only a KamuSmTsaClient can request a detached token, so any other client leaves zd null.
         if (detachedTsa != null)
         {
-            bool detached = App.Config.Tsa?.DetachedZd == true;
-            if (detached)
+            if (App.Config.Tsa?.DetachedZd == true)
             {
                 // Detached timestamp: request a token over the exact signed bytes.
                 byte[] hash = SHA256.HashData(signed);
@@ -95,7 +94,7 @@ public static class HeadlessSigner
         if (App.NoDevice) return FakeSigningIdentity.GetOrCreate();
         // Without a thumbprint the first listed identity is used; with one, a miss returns null
         // even when other certificates exist.
-        var ids = Pkcs11TokenService.GetIdentities(pin: pin).Cast<ISigningIdentity>().ToList();
+        var ids = Pkcs11TokenService.GetIdentities(pin: pin);
         if (ids.Count == 0) return null;
         if (!string.IsNullOrWhiteSpace(thumbprint))
         {

@@ -182,10 +182,10 @@ public partial class MainWindow : Window
             var client = _zdClient;
             await Task.Run(() =>
             {
-                byte[] pdfBytes;
+                byte[] hash;
                 using (var fs = File.OpenRead(request.OutputPath!))
-                    pdfBytes = System.Security.Cryptography.SHA256.HashData(fs);
-                File.WriteAllBytes(zdPath, client.RequestDetachedResponse(pdfBytes));
+                    hash = System.Security.Cryptography.SHA256.HashData(fs);
+                File.WriteAllBytes(zdPath, client.RequestDetachedResponse(hash));
             });
             Log("Ayrik damga (.zd) -> " + zdPath);
         }

@@ -119,7 +119,7 @@ public sealed class CloudChannelClient
                 if (socket.HttpStatusCode == System.Net.HttpStatusCode.Unauthorized
                     || socket.HttpStatusCode == System.Net.HttpStatusCode.Forbidden)
                 {
-                    OnRevoked($"el sıkışma reddedildi");
+                    OnRevoked("el sıkışma reddedildi");
                     break;
                 }
                 _manager.Log($"bulut bağlantısı kurulamadı (deneme {++attempt}): {ex.Message}");

@@ -121,11 +121,10 @@ public sealed class LocalBridgeServer : IDisposable
                 if (text == null)
                     break;
 
-                WsEnvelope envelope;
-                string error;
+                var envelope = WsProtocol.TryParse(text, out var error);
                 // A malformed message gets an error reply, but the connection stays open for the
                 // next one.
-                if ((envelope = WsProtocol.TryParse(text, out error)) == null)
+                if (envelope == null)
                 {
                     await Send(WsProtocol.Create(WsTypes.Error, new ErrorData(null, WsErrorCodes.BadRequest, "Mesaj çözümlenemedi: " + error)));
                     continue;
